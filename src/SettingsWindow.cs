@@ -13,7 +13,7 @@ internal sealed class SettingsWindow : Form
     /// Anchored with \A and \z: 1 to 128 lowercase ASCII letters, matching the box's MaxLength.
     /// Uppercase and spaces are rejected.
     /// </summary>
-    private static readonly Regex ValidSample = new Regex("\\A[a-z]{1,128}\\z");
+    internal static readonly Regex ValidSample = new Regex("\\A[a-z]{1,128}\\z");
     private const string LoadingPreview = "सूचना तयार होत आहेत…";
     private readonly KeyboardPreferences preferences;
     private readonly KeyboardPreviewWorker previewWorker;
