@@ -13,7 +13,7 @@ internal sealed class KeyboardPreferences
     private readonly object gate = new object();
 
     internal KeyboardPreferences()
-        : this("Software\\MahaMarathi") {}
+        : this("Software\\MarathiKeyboard") {}
 
     internal KeyboardPreferences(string path)
     {
