@@ -30,12 +30,7 @@ internal sealed class KeyboardPreviewWorker : IDisposable
 
     public void Dispose()
     {
-        // Waits for a read that is still finishing, then releases the preview where it holds anything.
-        lock (gate)
-        {
-            IDisposable opened = preview as IDisposable;
-            if (opened != null) { opened.Dispose(); }
-            preview = null;
-        }
+        // Waits for a read that is still finishing, then lets the preview go.
+        lock (gate) { preview = null; }
     }
 }
